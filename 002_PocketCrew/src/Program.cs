@@ -435,11 +435,16 @@ html,body{height:100%;margin:0}body{display:flex;flex-direction:column;backgroun
     void Hold()
     {
         // On battery the PC is allowed to sleep even when the hold is wanted.
-        var ps = SystemInformation.PowerStatus;
-        // Battery means unplugged on a machine that reports a battery; an unknown line status or a
-        // machine without a battery counts as mains power.
-        bool battery = ps.PowerLineStatus == PowerLineStatus.Offline &&
-                       ps.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery;
+        // Battery means unplugged on a machine that reports a battery; an unknown line status, a
+        // machine without a battery or a power status that cannot be read counts as mains power.
+        bool battery;
+        try
+        {
+            var ps = SystemInformation.PowerStatus;
+            battery = ps.PowerLineStatus == PowerLineStatus.Offline &&
+                      ps.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery;
+        }
+        catch (NotImplementedException) { battery = false; }
         bool want = wantAwake && !battery;
         if (want != holding)
         {
