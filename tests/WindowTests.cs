@@ -126,9 +126,9 @@ public class WindowTests : IDisposable
     [Fact]
     public void OnlyTheHelpersPageGetsTheMicrophone()
     {
-        Stubs.StartHelper(talk);
         Open();
         Assert.EndsWith(": Deny", web.Play("mic"));
+        Stubs.StartHelper(talk);
         Stubs.Until(Connected, 10, "the helper's page");
         Assert.EndsWith(": Allow", web.Play("mic"));
         Assert.EndsWith(": Deny", web.Play("mic http://127.0.0.1:1/"));
@@ -144,7 +144,6 @@ public class WindowTests : IDisposable
         Assert.Contains("navigation to https://example.com/ cancelled", Page());
         Assert.EndsWith(" handled", web.Play("open https://example.com/"));
         web.Play("go " + Origin() + "/");
-        Assert.DoesNotContain("cancelled", Page().Split('\n').Last());
-        Stubs.Until(Connected, 10, "the helper's page");
+        Stubs.Until(() => Connected() && !Page().Contains("cancelled"), 10, "the helper's page loaded again");
     }
 }
