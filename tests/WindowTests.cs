@@ -58,6 +58,14 @@ public class WindowTests : IDisposable
         Stubs.Until(() => Page().Contains("Waiting for the PocketCrew helper") || Connected(), 20, "a page");
     }
 
+    /// <summary>Starts the helper, then the window, and waits for the helper's page.</summary>
+    void OpenConnected()
+    {
+        Stubs.StartHelper(talk);
+        Open();
+        Stubs.Until(Connected, 10, "the helper's page");
+    }
+
     string Page() { return (string)web.Invoke((Func<string>)(() => web.Controls[0].Text)); }
     bool Connected() { return Page().Contains("PocketCrew helper (stand-in)"); }
     string Origin() { return "http://127.0.0.1:" + File.ReadAllText(Path.Combine(talk, "pc-window.json")).Split(':', ',')[1]; }
@@ -89,9 +97,7 @@ public class WindowTests : IDisposable
     [Fact]
     public void ClosingPostsPresenceAndSavesThePlacement()
     {
-        Stubs.StartHelper(talk);
-        Open();
-        Stubs.Until(Connected, 10, "the helper's page");
+        OpenConnected();
         web.Play("{\"cmd\":\"max\"}");
         web.Play("{\"cmd\":\"close\"}");
         Assert.True(closed.WaitOne(10000));
@@ -102,9 +108,7 @@ public class WindowTests : IDisposable
     [Fact]
     public void LostGoesBackToWaitingAndConnectsAgain()
     {
-        Stubs.StartHelper(talk);
-        Open();
-        Stubs.Until(Connected, 10, "the helper's page");
+        OpenConnected();
         web.Play("{\"cmd\":\"lost\"}");
         Assert.Contains("Waiting for the PocketCrew helper", Page());
         Stubs.Until(Connected, 10, "the helper's page again");
@@ -137,9 +141,7 @@ public class WindowTests : IDisposable
     [Fact]
     public void LinksOutAreNotOpenedInTheWindow()
     {
-        Stubs.StartHelper(talk);
-        Open();
-        Stubs.Until(Connected, 10, "the helper's page");
+        OpenConnected();
         web.Play("go https://example.com/");
         Assert.Contains("navigation to https://example.com/ cancelled", Page());
         Assert.EndsWith(" handled", web.Play("open https://example.com/"));
