@@ -19,12 +19,12 @@ public class TrayTests
         File.WriteAllText(Path.Combine(talk, "settings.json"), "{\"folders\": {\"/projects/site\": \"full\"}}");
     }
 
-    ProcessStartInfo Start(string file, string args = "", bool stubs = true)
+    ProcessStartInfo Start(string file, string args = "", bool stubs = true, string root = null)
     {
         var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         if (!stubs) return psi;
         psi.WorkingDirectory = Stubs.Root;
-        psi.EnvironmentVariables["POCKETCREW_ROOT"] = Stubs.Root;
+        psi.EnvironmentVariables["POCKETCREW_ROOT"] = root ?? Stubs.Root;
         psi.EnvironmentVariables["PATH"] = Stubs.Root + ":" + Environment.GetEnvironmentVariable("PATH");
         psi.EnvironmentVariables["HOME"] = home;
         psi.EnvironmentVariables["CLAUDE_TALK_HOME"] = talk;
@@ -32,10 +32,10 @@ public class TrayTests
     }
 
     /// <summary>Writes the menu, after clicking the item that click names, and returns it.</summary>
-    string Menu(string click = null, bool stubs = true)
+    string Menu(string click = null, bool stubs = true, string root = null)
     {
         var output = Path.Combine(home, "menu.txt");
-        var psi = Start(Exe, "", stubs);
+        var psi = Start(Exe, "", stubs, root);
         psi.EnvironmentVariables["CLAUDE_TALK_TRAY_TEST"] = output;
         if (click != null) psi.EnvironmentVariables["CLAUDE_TALK_TRAY_CLICK"] = click;
         using (var p = Process.Start(psi)) Assert.True(p.WaitForExit(60000), "the tray did not finish");
@@ -49,6 +49,11 @@ public class TrayTests
         Assert.StartsWith("(off) PocketCrew: status unknown", menu);
         Assert.Contains("Sign in to Claude Code...", menu);
         Assert.Contains("Set up and pair a phone...", menu);
+        // A control script that never answers nor closes its output counts as none.
+        var stalled = Directory.CreateDirectory(Path.Combine(home, "stalled", "bin")).FullName;
+        File.WriteAllText(Path.Combine(stalled, "helper.js"), "");
+        File.WriteAllText(Path.Combine(stalled, "talkctl.js"), "setInterval(() => {}, 1000);");
+        Assert.StartsWith("(off) PocketCrew: status unknown", Menu(root: Path.GetDirectoryName(stalled)));
     }
 
     [Fact]

@@ -144,6 +144,7 @@ public class WindowTests : IDisposable
         OpenConnected();
         web.Play("go https://example.com/");
         Assert.Contains("navigation to https://example.com/ cancelled", Page());
+        Assert.True(Connected(), "a link out left the helper's page");
         Assert.EndsWith(" handled", web.Play("open https://example.com/"));
         web.Play("go " + Origin() + "/");
         Stubs.Until(() => Connected() && !Page().Contains("cancelled"), 10, "the helper's page loaded again");

@@ -362,11 +362,13 @@ namespace PocketCrewTray
                 {
                     // Drained concurrently so a full error pipe cannot stall it.
                     p.StandardError.ReadToEndAsync();
-                    var result = p.StandardOutput.ReadToEnd();
-                    // Stdout has already closed by this point. The wait gives the process up to 20
-                    // seconds to exit, and the output is returned either way.
+                    var result = p.StandardOutput.ReadToEndAsync();
+                    // Stdout gets up to 20 seconds to close; a script that stalls past that is
+                    // ended and counts as failed. Then the process gets up to 20 seconds to exit,
+                    // and the output is returned either way.
+                    if (!result.Wait(20000)) { try { p.Kill(); } catch { } return null; }
                     p.WaitForExit(20000);
-                    return result;
+                    return result.Result;
                 }
             }
             catch { return null; }

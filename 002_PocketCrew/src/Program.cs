@@ -280,8 +280,9 @@ sealed class MainWindow : Form
         core.NavigationCompleted += (_, e) =>
         {
             // Only a failed navigation after connecting triggers the fallback; while waiting,
-            // ready is false, so failures of the inline page never loop.
-            if (e.IsSuccess || !ready) return;
+            // ready is false, so failures of the inline page never loop. A link that
+            // NavigationStarting cancelled also completes unsuccessfully, and leaves the page be.
+            if (e.IsSuccess || !ready || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             ready = false;
             Waiting();
             retry.Start();

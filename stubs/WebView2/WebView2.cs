@@ -59,7 +59,12 @@ namespace Microsoft.Web.WebView2.Core
         public string Uri { get; internal set; }
         public bool Cancel { get; set; }
     }
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { public bool IsSuccess { get; internal set; } }
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs
+    {
+        public bool IsSuccess { get; internal set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
+    }
     public class CoreWebView2ProcessFailedEventArgs : EventArgs { }
 
     public class CoreWebView2
@@ -82,13 +87,16 @@ namespace Microsoft.Web.WebView2.Core
         {
             var e = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, e);
-            if (e.Cancel) view.Note("navigation to " + uri + " cancelled");
-            return !e.Cancel;
+            if (!e.Cancel) return true;
+            // A cancelled navigation still completes, unsuccessfully.
+            view.Note("navigation to " + uri + " cancelled");
+            Completed(false, CoreWebView2WebErrorStatus.OperationCanceled);
+            return false;
         }
 
-        void Completed(bool ok)
+        void Completed(bool ok, CoreWebView2WebErrorStatus status = CoreWebView2WebErrorStatus.Unknown)
         {
-            view.BeginInvoke((Action)(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok })));
+            view.BeginInvoke((Action)(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok, WebErrorStatus = status })));
         }
 
         public void Navigate(string uri)
