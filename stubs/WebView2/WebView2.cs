@@ -1,6 +1,6 @@
 /*
  * Stand-in for the WebView2 control and its browser, which need Windows and the Edge WebView2
- * runtime. It holds only what 002_PocketCrew uses. The control shows the page plainly: the address
+ * runtime. It holds only what PocketCrew uses. The control shows the page plainly: the address
  * and the text the server answered, with the messages posted to the page below. A one-line box at
  * the bottom plays the page's script (see Play), so the page's side can be driven by hand or by a
  * test. Events are raised on the UI thread.
