@@ -510,30 +510,28 @@ namespace PocketCrewTray
             var current = Str(status, "default");
             foreach (var level in Levels)
             {
-                var l = level;
                 // Each choice sends default plus its key to the control script, then refreshes in
                 // the background.
-                var item = Add(def, l[1], delegate { Ctl("default", l[0]); Refresh(); });
+                var item = Add(def, level[1], delegate { Ctl("default", level[0]); Refresh(); });
                 item.RadioCheck = true;
-                item.Checked = current == l[0];
+                item.Checked = current == level[0];
             }
             permissions.MenuItems.Add("-");
             // One submenu per folder from the last refresh. Before the first one lands, only the
             // default submenu appears.
             foreach (var f in folders)
             {
-                var current2 = Str(f, "level");
+                var folderLevel = Str(f, "level");
                 // The label shows a folder's own level in brackets, such as "site  (full)". An
                 // inherit or missing level shows the bare name.
-                var item = Add(permissions, Str(f, "name") + (current2 != "inherit" && current2 != "" ? "  (" + current2 + ")" : ""));
+                var item = Add(permissions, Str(f, "name") + (folderLevel != "inherit" && folderLevel != "" ? "  (" + folderLevel + ")" : ""));
                 var folder = Str(f, "folder");
                 // Folders get an extra first choice, inherit, ahead of the three shared levels.
-                foreach (var l in new[] { new[] { "inherit", "Use the default" } }.Concat(Levels))
+                foreach (var level in new[] { new[] { "inherit", "Use the default" } }.Concat(Levels))
                 {
-                    var l2 = l;
-                    var sub = Add(item, l2[1], delegate { Ctl("folder", folder, l2[0]); Refresh(); });
+                    var sub = Add(item, level[1], delegate { Ctl("folder", folder, level[0]); Refresh(); });
                     sub.RadioCheck = true;
-                    sub.Checked = current2 == l2[0];
+                    sub.Checked = folderLevel == level[0];
                 }
             }
 
